@@ -231,7 +231,7 @@ namespace telvaNex
 
             ulong pos1 = 0, pos2 = 0, pos3 = 0;
             //total frame num
-            ulong move_num = (uint)(product_row + 1);
+            ulong move_num = (uint)(row + 1);
             csv_framenum = (uint)total_row / move_num;
 
             //read from file, copy to array
