@@ -178,13 +178,13 @@ namespace telvaNex
             switch (tmp)
             {
                 case 1:
-                    e.Graphics.FillRectangle(new SolidBrush(Color_Hover), e.Bounds);
+                    using (SolidBrush brush = new SolidBrush(Color_Hover)) e.Graphics.FillRectangle(brush, e.Bounds);
                     break;
                 case 2:
-                    e.Graphics.FillRectangle(new SolidBrush(Color_Clicked), e.Bounds);
+                    using (SolidBrush brush = new SolidBrush(Color_Clicked)) e.Graphics.FillRectangle(brush, e.Bounds);
                     break;
                 case 3:
-                    e.Graphics.FillRectangle(new SolidBrush(Color_HoverClicked), e.Bounds);
+                    using (SolidBrush brush = new SolidBrush(Color_HoverClicked)) e.Graphics.FillRectangle(brush, e.Bounds);
                     break;
             }
             //Item Image Layout
@@ -199,9 +199,10 @@ namespace telvaNex
             {
                 font_color = Color.FromArgb(22, 160, 133);
                 //Under Line
-                e.Graphics.DrawLine(new Pen(Color.FromArgb(100, 100, 100)),
-                    e.Bounds.Location.X + 5, e.Bounds.Location.Y + e.Bounds.Height - 1,
-                    e.Bounds.Location.X + e.Bounds.Width - 7, e.Bounds.Location.Y + e.Bounds.Height - 1);
+                using (Pen pen = new Pen(Color.FromArgb(100, 100, 100)))
+                    e.Graphics.DrawLine(pen,
+                        e.Bounds.Location.X + 5, e.Bounds.Location.Y + e.Bounds.Height - 1,
+                        e.Bounds.Location.X + e.Bounds.Width - 7, e.Bounds.Location.Y + e.Bounds.Height - 1);
 
                 // The connected item is always moved to index 0, and each link type's "on" icon
                 // sits one slot after its "off" icon (0/1, 2/3, 4/5), so ImageIndex + 1 picks the
@@ -282,9 +283,11 @@ namespace telvaNex
                 // and the ping scan each abort it.
                 th_search = new Thread(searching);
                 th_search.Start();
-                listview.Items.Clear();
                 // Clearing before the scan starts keeps items from the previous search out of the
-                // new list.
+                // new list; a connected device stays at index 0 and found ones go below it.
+                ListViewItem connected = IsConnected ? listview.Items[0] : null;
+                listview.Items.Clear();
+                if (connected != null) listview.Items.Add(connected);
                 load_device_udp();
             }
             else if (mt_btn2_search.text == "Stop")
@@ -628,7 +631,7 @@ namespace telvaNex
                             // gives "COM5", which is later used as the port name.
                             temp.SubItems.Add(searchName.Substring(i, f - i));
                             temp.ImageIndex = 2;
-                            listview.Items.Insert(0, temp);
+                            listview.Items.Insert(IsConnected ? 1 : 0, temp);
                         }
                     }
                 }
@@ -764,13 +767,21 @@ namespace telvaNex
 
             TCP_Client = new TcpClient();
             // Waits at most 1000 ms for the connection; the watch timer starts only when it
-            // succeeds.
-            if (TCP_Client.ConnectAsync(Server_IP, Server_Port).Wait(1000))
+            // succeeds. A refused or unreachable host fails the connect, and a failed client is
+            // closed.
+            try
             {
-                boolean_temp = true;
-                TCP_Stream = TCP_Client.GetStream();
-                start_timer();
+                if (TCP_Client.ConnectAsync(Server_IP, Server_Port).Wait(1000))
+                {
+                    boolean_temp = true;
+                    TCP_Stream = TCP_Client.GetStream();
+                    start_timer();
+                }
             }
+            catch (AggregateException)
+            {
+            }
+            if (!boolean_temp) TCP_Client.Close();
             return boolean_temp;
         }
         /*-----------------------------------
@@ -895,14 +906,14 @@ namespace telvaNex
                         else if (device_type == "LAN") temp.SubItems.Add("Ethernet");
 
                         temp.SubItems.Add(device_ip);
-                        // Both announced types use icon 0 here, whatever the link type.
-                        temp.ImageIndex = 0;
+                        // Wifi takes the Wifi icon, Ethernet icon 0.
+                        temp.ImageIndex = device_type == "WLAN" ? 4 : 0;
 
                         // This callback runs on a thread-pool thread, so the list is changed
                         // through Invoke.
                         this.Invoke(new MethodInvoker(() =>
                         {
-                            listview.Items.Insert(0, temp);
+                            listview.Items.Insert(IsConnected ? 1 : 0, temp);
                         }));
                     }
 
@@ -916,6 +927,13 @@ namespace telvaNex
                 }
             }
             catch (SocketException)
+            {
+            }
+            // The socket was closed by a stop or a new search while this receive was pending.
+            catch (ObjectDisposedException)
+            {
+            }
+            catch (ArgumentException)
             {
             }
         }

@@ -115,8 +115,11 @@ namespace telvaNex
             Size size = new Size(this.Width, this.Height);
 
             // The bitmap is rescaled to the current control size on every draw. Resizing the
-            // control takes effect on the next frame.
+            // control takes effect on the next frame. The frame it replaces is released.
+            Image last_image = Image;
             Image = new Bitmap(bitmap, size);
+            bitmap.Dispose();
+            if (last_image != null) last_image.Dispose();
         }
 
 

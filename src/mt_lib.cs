@@ -11,6 +11,7 @@ namespace telvaNex
     public class mt_lib
     {
         private StreamWriter csv;
+        private readonly object csv_lock = new object();
         public byte[,] csv_frame;
 
         private const byte STX1 = 0xFF;     // STX 1st
@@ -94,61 +95,75 @@ namespace telvaNex
 
         public void csv_save_matrix(byte[] data, int row, int col, uint time)
         {
-            if (csv != null)
+            // csv_lock is held while a frame is being written so csv_stop waits for it to finish.
+            lock (csv_lock)
             {
-                // Set while a frame is being written so csv_stop can wait for it to finish.
-                csv_status = true;
-                csv.WriteLine(time.ToString());
-                int k = 0;
-                for (int i = 0; i < row; i++)
+                if (csv != null)
                 {
-                    for (int j = 0; j < col; j++)
+                    csv_status = true;
+                    csv.WriteLine(time.ToString());
+                    int k = 0;
+                    for (int i = 0; i < row; i++)
                     {
-                        // Matrix format: one line holding the time, then one line per row, each
-                        // value followed by a comma. A frame therefore takes row + 1 lines.
-                        if (j == (col - 1)) csv.WriteLine(data[k].ToString() + ','); else csv.Write(data[k].ToString() + ',');
-                        k++;
+                        for (int j = 0; j < col; j++)
+                        {
+                            // Matrix format: one line holding the time, then one line per row, each
+                            // value followed by a comma. A frame therefore takes row + 1 lines.
+                            if (j == (col - 1)) csv.WriteLine(data[k].ToString() + ','); else csv.Write(data[k].ToString() + ',');
+                            k++;
+                        }
                     }
+                    csv_status = false;
                 }
-                csv_status = false;
             }
         }
 
         public void csv_save_array(byte[] data, uint time)
         {
-            if (csv != null)
+            lock (csv_lock)
             {
-                csv_status = true;
-                // Array format: the time and all values on a single line, each followed by a
-                // comma.
-                csv.Write(time.ToString() + ',');
-                int num = data.Length;
-                for (int i = 0; i < num; i++)
+                if (csv != null)
                 {
-                    if (i == (num - 1)) csv.WriteLine(data[i].ToString() + ','); else csv.Write(data[i].ToString() + ',');
+                    csv_status = true;
+                    // Array format: the time and all values on a single line, each followed by a
+                    // comma.
+                    csv.Write(time.ToString() + ',');
+                    int num = data.Length;
+                    for (int i = 0; i < num; i++)
+                    {
+                        if (i == (num - 1)) csv.WriteLine(data[i].ToString() + ','); else csv.Write(data[i].ToString() + ',');
+                    }
+                    csv_status = false;
                 }
-                csv_status = false;
             }
         }
 
         public void csv_stop()
         {
-            // Busy-waits until any frame write in progress has finished before closing.
-            while (csv_status) { }
-            if (csv != null)
+            // Waits until any frame write in progress has finished before closing; frames saved
+            // after that are dropped.
+            lock (csv_lock)
             {
-                csv.Close();
-                csv.Dispose();
-                csv_status = false;
+                if (csv != null)
+                {
+                    csv.Close();
+                    csv.Dispose();
+                    csv = null;
+                    csv_status = false;
+                }
             }
         }
 
         public void csv_delete(string path, string filename)
         {
-            if (csv != null)
+            lock (csv_lock)
             {
-                csv.Close();
-                csv_status = false;
+                if (csv != null)
+                {
+                    csv.Close();
+                    csv = null;
+                    csv_status = false;
+                }
             }
             if (Directory.Exists(path))
             {
@@ -202,9 +217,9 @@ namespace telvaNex
                 }
             }
             // Only the last frame's time is kept. Dividing by 1000 turns it into thousands of time
-            // units, so 300 frames ending at 10000 give 300 / 10 = 30.
+            // units, so 300 frames ending at 10000 give 300 / 10 = 30; under 1000 counts as one.
             csv_frametime = csv_frametime / 1000;
-            csv_framerate = csv_framenum / csv_frametime;
+            csv_framerate = csv_framenum / Math.Max(csv_frametime, 1UL);
             //close
             reader.Close();
             return true;
@@ -267,7 +282,7 @@ namespace telvaNex
                 }
             }
             csv_frametime = csv_frametime / 1000;
-            csv_framerate = csv_framenum / csv_frametime;
+            csv_framerate = csv_framenum / Math.Max(csv_frametime, 1UL);
             //close
             reader.Close();
             return true;

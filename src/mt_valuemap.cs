@@ -173,9 +173,11 @@ namespace telvaNex
                     Size font_size = Get_size(temp_font);
 
                     // Shrinks by 1% per step. Stops once a step would reach 6pt or less, and keeps
-                    // the current size even if the grid still overflows.
+                    // the current size even if the grid still overflows. Each candidate it passes
+                    // over is released.
                     while (font_size.Width > Size.Width || font_size.Height > Size.Height)
                     {
+                        Font last_font = temp_font;
                         float temp_ = temp_font.SizeInPoints * 0.99f;
                         if (temp_ > 6.0f)
                         {
@@ -186,8 +188,10 @@ namespace telvaNex
                         {
                             temp_font = new Font(temp_font.Name, temp_font.SizeInPoints);
                             font_size = Get_size(temp_font);
+                            last_font.Dispose();
                             break;
                         }
+                        last_font.Dispose();
                     }
 
                     Font = temp_font;

@@ -114,9 +114,12 @@ namespace telvaNex.Tests
         public void connect_and_disconnect_over_tcp_with_link_watch()
         {
             Environment.SetEnvironmentVariable("PNP_ENTITIES", null);
+            mt_devicelist list = new mt_devicelist();
+            // Nothing listens yet: the refused connect fails instead of throwing.
+            MethodInfo connect = typeof(mt_devicelist).GetMethod("TCP_Connect", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.False((bool)connect.Invoke(list, new object[] { "127.0.0.1" }));
             TcpListener device = new TcpListener(IPAddress.Loopback, 100);
             device.Start();
-            mt_devicelist list = new mt_devicelist();
             try
             {
                 using (view_tests.show(list))
@@ -133,6 +136,11 @@ namespace telvaNex.Tests
                     Assert.Same(items(list).Items[0], list.Device());
                     TcpClient peer = device.AcceptTcpClient();
                     Assert.True(list.TCP_IsConnected());
+
+                    // A new search keeps the connected device at the top.
+                    search(list, 2, "{\"model\":\"MT-300\",\"serial\":\"3\",\"ip\":\"10.0.0.9\",\"type\":\"LAN\"}");
+                    Assert.Equal(new[] { "MT-100", "MT-300" }, items(list).Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
+                    Assert.Equal("MT-100", list.Device().Text);
 
                     select_and_click(list, 0, "Disconnect");
                     Assert.False(list.DeviceIsConnected());

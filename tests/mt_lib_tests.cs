@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using telvaNex;
 using Xunit;
 
@@ -140,6 +141,32 @@ namespace telvaNex.Tests
             lib.csv_delete(path, "m");
             Assert.False(File.Exists(file));
             Assert.True(File.Exists(Path.Combine(path, "a.csv")));
+
+            // A frame that arrives after a stop or a delete is dropped.
+            lib.csv_save_array(new byte[] { 1 }, 30);
+            lib.csv_save_matrix(new byte[] { 1 }, 1, 1, 30);
+            Assert.Equal(new[] { "10,7,8,", "20,9,0," }, File.ReadAllLines(Path.Combine(path, "a.csv")));
+            lib.csv_init(path, "d");
+            lib.csv_delete(path, "d");
+            lib.csv_save_array(new byte[] { 1 }, 30);
+
+            // A stop waits for the frame being saved on the receive thread.
+            lib.csv_init(path, "r");
+            Exception failed = null;
+            bool saving = true;
+            Thread receive = new Thread(() =>
+            {
+                try { while (saving) lib.csv_save_array(new byte[1010], 1); }
+                catch (Exception e) { failed = e; }
+            });
+            receive.Start();
+            Thread.Sleep(100);
+            lib.csv_stop();
+            Thread.Sleep(50);
+            saving = false;
+            receive.Join();
+            Assert.Null(failed);
+            Assert.All(File.ReadAllLines(Path.Combine(path, "r.csv")), line => Assert.Equal(1012, line.Split(',').Length));
             Directory.Delete(path, true);
         }
 
@@ -173,6 +200,19 @@ namespace telvaNex.Tests
 
             Assert.False(replay.csv_load_array(Path.Combine(path, "none.csv"), 3));
             Assert.False(replay.csv_load_matrix(Path.Combine(path, "none.csv"), 2, 3));
+
+            // Recordings that end before time 1000 load too.
+            lib.csv_init(path, "s");
+            lib.csv_save_array(new byte[] { 1, 2, 3 }, 100);
+            lib.csv_save_array(new byte[] { 4, 5, 6 }, 900);
+            lib.csv_stop();
+            Assert.True(replay.csv_load_array(Path.Combine(path, "s.csv"), 3));
+            Assert.Equal(2UL, replay.csv_framerate);
+            lib.csv_init(path, "t");
+            lib.csv_save_matrix(new byte[] { 1, 2, 3, 4, 5, 6 }, 2, 3, 900);
+            lib.csv_stop();
+            Assert.True(replay.csv_load_matrix(Path.Combine(path, "t.csv"), 2, 3));
+            Assert.Equal(1UL, replay.csv_framerate);
             Directory.Delete(path, true);
         }
 
