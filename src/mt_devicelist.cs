@@ -857,7 +857,7 @@ namespace telvaNex
                 udp = null;
             }
 
-            udp = new UdpClient(1111);
+            udp = new UdpClient(udp_port);
             udp.BeginReceive(OnReceive, null);
         }
         private void OnReceive(IAsyncResult ar)

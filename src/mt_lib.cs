@@ -383,11 +383,11 @@ namespace telvaNex
             int pos = 0;
             int pos2 = 0;
             byte[] data = new byte[20];
-            packet_cmd[0] = 0xFF;
-            packet_cmd[1] = 0xFF;
-            packet_cmd[4] = (byte)flag;
+            packet_cmd[STX1_POS] = STX1;
+            packet_cmd[STX2_POS] = STX2;
+            packet_cmd[CMD_POS] = (byte)flag;
 
-            switch (packet_cmd[4])
+            switch (packet_cmd[CMD_POS])
             {
                 case CMD_SET_SENCAIL:
                     // Length counts command, data and the two checksum bytes. Calibrate carries
@@ -407,12 +407,12 @@ namespace telvaNex
             // 3 + l, and the packet is l + 4 = 7 bytes.
             pos = 0x2 + l; //protocol gcd
             pos2 = 0x3 + l;
-            packet_cmd[2] = (byte)((l & 0xff) >> 8);
-            packet_cmd[3] = (byte)(l & 0xff);
-            for (int i = 5; i < pos; i++) packet_cmd[i] = data[i - 5];
+            packet_cmd[LENH_POS] = (byte)((l & 0xff) >> 8);
+            packet_cmd[LENL_POS] = (byte)(l & 0xff);
+            for (int i = DATA_POS; i < pos; i++) packet_cmd[i] = data[i - DATA_POS];
             // The checksum sums every byte from the length field up to the checksum, then inverts.
             // A receiver adding those bytes plus the checksum gets 0xFFFF in the low 16 bits.
-            for (int i = 2; i < pos; i++) check += packet_cmd[i];
+            for (int i = LENH_POS; i < pos; i++) check += packet_cmd[i];
             check = ~check;
             packet_cmd[pos] = (byte)((check & 0xFFFF) >> 8);
             packet_cmd[pos2] = (byte)(check & 0xFF);
@@ -453,7 +453,7 @@ namespace telvaNex
             byte save_error = 0xff;
             for (int i = 0; i < size; i++)
             {
-                if (packet_index == 0 && buffer[i] == STX1)
+                if (packet_index == STX1_POS && buffer[i] == STX1)
                 {
                     packet_index++;
                 }
@@ -497,7 +497,7 @@ namespace telvaNex
                 else if (packet_index >= DATA_POS && packet_index < CSUMH_POS)
                 {
                     checksum += buffer[i];
-                    data_buffer[packet_index - 5] = buffer[i];
+                    data_buffer[packet_index - DATA_POS] = buffer[i];
                     packet_index++;
                 }
                 else if (packet_index == CSUMH_POS && CSUMH_POS != 0)
@@ -511,7 +511,7 @@ namespace telvaNex
                 {
                     checksum += (UInt32)buffer[i];
                     // Number of data bytes: length minus command and checksum, that is length - 3.
-                    data_length = CSUMH_POS - 5;
+                    data_length = CSUMH_POS - DATA_POS;
                     packet_index = 0;
                     packet_length = 0;
                     CSUMH_POS = 0x02;
