@@ -351,7 +351,7 @@ namespace telvaNex
                         listview.BeginUpdate();
                         //Connect -> Move
                         ListViewItem temp = listview.Items[listview.SelectedIndices[0]];
-                        listview.Items.Remove(listview.Items[listview.SelectedIndices[0]]);
+                        listview.Items.Remove(temp);
                         listview.Items.Insert(0, temp);
 
                         mt_btn2_con.Enabled = false;
@@ -622,8 +622,7 @@ namespace telvaNex
                     {
                         if (searchName.Contains("CP210x") || searchName.Contains("USB 직렬"))
                         {
-                            string start = "COM";
-                            int i = searchName.IndexOf(start);
+                            int i = searchName.IndexOf("COM");
                             int f = searchName.IndexOf(")");
                             ListViewItem temp = new ListViewItem("talnoTia_USB");
                             temp.SubItems.Add("USB");
@@ -680,7 +679,6 @@ namespace telvaNex
         private void Device_DisConnect(ListViewItem temp)
         {
             string item_type = temp.SubItems[1].Text;
-            string item_addr = temp.SubItems[2].Text;
 
             switch (item_type)
             {
@@ -800,7 +798,7 @@ namespace telvaNex
         {
             bool boolean_result = false;
             IPGlobalProperties ipProp = IPGlobalProperties.GetIPGlobalProperties();
-            TcpConnectionInformation[] tcpConn = ipProp.GetActiveTcpConnections();
+            TcpConnectionInformation[] tcpConn;
             try
             {
                 // Looks up this client's own socket by both endpoints in the system TCP table;

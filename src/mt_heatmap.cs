@@ -15,8 +15,6 @@ namespace telvaNex
         private int DATA_ROW;
         private int DATA_COL;
 
-        private int DATA_ROW_temp;// frame data samples pixel
-        private int DATA_COL_temp; // frame data samples pixel
         private int INTERPSCALE_ROW;
         private int INTERPSCALE_COL; // interpolate scale by pixel
 
@@ -47,12 +45,8 @@ namespace telvaNex
         public void init(int row, int col,int interpscale,double zscale)
         {
             INTERPSCALE = interpscale;
-            DATA_ROW_temp = row;
-            DATA_COL_temp = col;
-            // The working size is copied from the _temp fields. Both pairs hold the same values
-            // after init.
-            DATA_ROW = DATA_ROW_temp;
-            DATA_COL = DATA_COL_temp;
+            DATA_ROW = row;
+            DATA_COL = col;
             ZSCALE = zscale;
             INTERPSCALE_ROW = DATA_ROW * INTERPSCALE;
             INTERPSCALE_COL = DATA_COL * INTERPSCALE;
@@ -67,8 +61,7 @@ namespace telvaNex
         {
             // An all-zero frame falls in the lowest jet band, so the whole image shows in the
             // background colour.
-            byte[] dummy = new byte[DATA_ROW*DATA_COL];
-            draw(dummy,2.0);
+            draw(new byte[DATA_ROW*DATA_COL],2.0);
         }
 
         public void draw(byte[] data, double zscale)
@@ -112,12 +105,11 @@ namespace telvaNex
             }
             Marshal.Copy(data_image, 0, ptr_bitmap, bitmap_size);
             bitmap.UnlockBits(data_bitmap);
-            Size size = new Size(this.Width, this.Height);
 
             // The bitmap is rescaled to the current control size on every draw. Resizing the
             // control takes effect on the next frame. The frame it replaces is released.
             Image last_image = Image;
-            Image = new Bitmap(bitmap, size);
+            Image = new Bitmap(bitmap, Size);
             bitmap.Dispose();
             if (last_image != null) last_image.Dispose();
         }
@@ -154,8 +146,8 @@ namespace telvaNex
                 {
                     // Output sample i lies at source position i/S. With S = 4 and i = 9 that is
                     // 2.25: base sample 2, fraction 0.25.
-                    double t1 = (double)i / (double)INTERPSCALE;
-                    double t2 = (double)j / (double)INTERPSCALE;
+                    double t1 = (double)i / INTERPSCALE;
+                    double t2 = (double)j / INTERPSCALE;
                     x2 = (int)t1;//int
                     // Neighbours past an edge are clamped to the edge sample, so border pixels
                     // reuse their own value instead of reading outside the array.
@@ -163,14 +155,14 @@ namespace telvaNex
                     x3 = x2 + 1; if (x3 >= DATA_COL) x3 = DATA_COL - 1;
                     x4 = x2 + 2; if (x4 >= DATA_COL) x4 = DATA_COL - 1;
 
-                    double x = t1 - (double)x2;
+                    double x = t1 - x2;
 
                     y2 = (int)t2;
                     y1 = y2 - 1; if (y1 < 0) y1 = 0;
                     y3 = y2 + 1; if (y3 >= DATA_ROW) y3 = DATA_ROW - 1;
                     y4 = y2 + 2; if (y4 >= DATA_ROW) y4 = DATA_ROW - 1;
 
-                    double y = t2 - (double)y2;
+                    double y = t2 - y2;
 
                     // The kernel runs along x on four rows, then once along y on those results.
                     c1 = cubicci(data[y1, x1], data[y1, x2], data[y1, x3], data[y1, x4], x);

@@ -426,9 +426,7 @@ namespace telvaNex
         {
             if (serial.IsOpen && serial != null)
             {
-                string msg = null;
-                byte[] packet_command;
-                packet_command = get_command(flag);
+                byte[] packet_command = get_command(flag);
                 serial.Write(packet_command, 0, packet_command.Length);
             }
         }
@@ -437,8 +435,7 @@ namespace telvaNex
         {
             if (tcp.CanWrite && tcp != null)
             {
-                byte[] packet_command;
-                packet_command = get_command(flag);
+                byte[] packet_command = get_command(flag);
                 tcp.Write(packet_command, 0, packet_command.Length);
             }
         }
@@ -509,7 +506,7 @@ namespace telvaNex
                 }
                 else if (packet_index == CSUML_POS && CSUML_POS != 0)
                 {
-                    checksum += (UInt32)buffer[i];
+                    checksum += buffer[i];
                     // Number of data bytes: length minus command and checksum, that is length - 3.
                     data_length = CSUMH_POS - DATA_POS;
                     packet_index = 0;
@@ -564,7 +561,7 @@ namespace telvaNex
             {
                 for (int i = 0; i < product_col; i++)
                 {
-                    s[j, i] = (byte)(data[index++]);
+                    s[j, i] = data[index++];
                 }
             }
             return s;

@@ -19,9 +19,6 @@ namespace telvaNex
         private byte[] DATA;
         private double ZSCALE = 2.0;
 
-        private int DATA_ROW_temp;
-        private int DATA_COL_temp;
-
         private bool check_init = false;
 
         private IContainer components = null;
@@ -105,8 +102,7 @@ namespace telvaNex
         /// background colour.
         /// </summary>
         public void clear() {
-            byte[] _temp = new byte[DATA_ROW * DATA_COL];
-            draw(_temp, 2.0);
+            draw(new byte[DATA_ROW * DATA_COL], 2.0);
         }
 
         /// <summary>
@@ -277,8 +273,7 @@ namespace telvaNex
             r = 1; g = 1; b = 1;
             if (x < min) x = min;
             if (x > max) x = max;
-            double dx;
-            dx = (double)(max - min);
+            double dx = max - min;
 
             // Values under 8% of the range (below 20.4 for 0..255) take the background colour, so
             // near-zero cells fade into it.
@@ -304,8 +299,7 @@ namespace telvaNex
             {
                 g = 1 + 4 * (min + 0.75 * dx - x) / dx; b = 0;
             }
-            int[] _return = { (int)(255 * r), (int)(255 * g), (int)(255 * b) };
-            return _return;
+            return new int[] { (int)(255 * r), (int)(255 * g), (int)(255 * b) };
         }
 
         protected override void Dispose(bool disposing) {
