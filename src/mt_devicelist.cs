@@ -65,7 +65,7 @@ namespace telvaNex
         //Thread
         private Thread th_search;
         private Thread get_ip;
-        private System.Windows.Forms.Timer timer1;
+        private System.Windows.Forms.Timer udp_timer;
         int udp_timer_count = 0;
 
         CountdownEvent countdown;
@@ -170,12 +170,12 @@ namespace telvaNex
         private void listview_DrawItem(object sender, DrawListViewItemEventArgs e)
         {
             //Item Background Color Fill
-            int tmp = 0;
+            int state = 0;
             // Hover adds 1 and selection adds 2, so 1 = hover only, 2 = selected only and 3 =
             // both; 0 leaves the background as drawn by the control.
-            if (e.Item.Index == Item_Hover_Now) tmp = tmp + 1;
-            if (e.Item.Selected) tmp = tmp + 2;
-            switch (tmp)
+            if (e.Item.Index == Item_Hover_Now) state = state + 1;
+            if (e.Item.Selected) state = state + 2;
+            switch (state)
             {
                 case 1:
                     using (SolidBrush brush = new SolidBrush(Color_Hover)) e.Graphics.FillRectangle(brush, e.Bounds);
@@ -305,22 +305,22 @@ namespace telvaNex
         private void searching()
         {
             int len = 0;
-            string temp = "Searching";
+            string text = "Searching";
             while (true)
             {
                 // After 13 steps the text has "Searching" plus 12 dots and starts over.
                 if (len == 13)
                 {
                     len = 0;
-                    temp = "Searching";
+                    text = "Searching";
                 }
-                else temp += ".";
+                else text += ".";
 
                 // Invoke blocks this worker until the UI thread runs the update, since labels may
                 // only be changed on the thread that created them.
                 this.Invoke(new MethodInvoker(() =>
                 {
-                    lb_search.Text = temp;
+                    lb_search.Text = text;
                 }));
 
                 len++;
@@ -350,9 +350,9 @@ namespace telvaNex
                     {
                         listview.BeginUpdate();
                         //Connect -> Move
-                        ListViewItem temp = listview.Items[listview.SelectedIndices[0]];
-                        listview.Items.Remove(temp);
-                        listview.Items.Insert(0, temp);
+                        ListViewItem item = listview.Items[listview.SelectedIndices[0]];
+                        listview.Items.Remove(item);
+                        listview.Items.Insert(0, item);
 
                         mt_btn2_con.Enabled = false;
                         // SelectedIndices is read after the move, so this clears whichever item is
@@ -415,15 +415,15 @@ namespace telvaNex
             if (th_search != null) th_search.Abort();
         }
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void udp_timer_Tick(object sender, EventArgs e)
         {
             udp_timer_count++;
-            // timer1 ticks every 1000 ms, so the UDP search ends after about 10 seconds.
+            // udp_timer ticks every 1000 ms, so the UDP search ends after about 10 seconds.
             if (udp_timer_count == 10)
             {
                 udp_timer_count = 0;
-                timer1.Stop();
-                timer1.Enabled = false;
+                udp_timer.Stop();
+                udp_timer.Enabled = false;
                 if (th_search != null) th_search.Abort();
 
                 this.Invoke(new MethodInvoker(() =>
@@ -444,8 +444,8 @@ namespace telvaNex
             // search; it is reset for each search.
             listview_ip.Clear();
             udp_timer_count = 0;
-            timer1.Enabled = true;
-            timer1.Start();
+            udp_timer.Enabled = true;
+            udp_timer.Start();
             load_device_usb();
             load_device_ip_udp();
         }
@@ -554,24 +554,24 @@ namespace telvaNex
                 if (mac == stm_mac)
                 {
                     //Draw MECU Board
-                    ListViewItem temp = new ListViewItem("talnoTia_Ethernet");
-                    temp.SubItems.Add("Ethernet");
-                    temp.SubItems.Add(ip);
-                    temp.ImageIndex = 0;
+                    ListViewItem item = new ListViewItem("talnoTia_Ethernet");
+                    item.SubItems.Add("Ethernet");
+                    item.SubItems.Add(ip);
+                    item.ImageIndex = 0;
                     this.Invoke(new MethodInvoker(() =>
                     {
-                        listview.Items.Insert(0, temp);
+                        listview.Items.Insert(0, item);
                     }));
                 }
                 if (ip == "192.168.4.1")
                 {
-                    ListViewItem temp = new ListViewItem("talnoTia_WIFI");
-                    temp.SubItems.Add("Wifi");
-                    temp.SubItems.Add(ip);
-                    temp.ImageIndex = 4;
+                    ListViewItem item = new ListViewItem("talnoTia_WIFI");
+                    item.SubItems.Add("Wifi");
+                    item.SubItems.Add(ip);
+                    item.ImageIndex = 4;
                     this.Invoke(new MethodInvoker(() =>
                     {
-                        listview.Items.Insert(0, temp);
+                        listview.Items.Insert(0, item);
                     }));
                 }
             }
@@ -624,13 +624,13 @@ namespace telvaNex
                         {
                             int i = searchName.IndexOf("COM");
                             int f = searchName.IndexOf(")");
-                            ListViewItem temp = new ListViewItem("talnoTia_USB");
-                            temp.SubItems.Add("USB");
+                            ListViewItem item = new ListViewItem("talnoTia_USB");
+                            item.SubItems.Add("USB");
                             // Takes the text from "COM" up to the first ")", e.g. "... (COM5)"
                             // gives "COM5", which is later used as the port name.
-                            temp.SubItems.Add(searchName.Substring(i, f - i));
-                            temp.ImageIndex = 2;
-                            listview.Items.Insert(IsConnected ? 1 : 0, temp);
+                            item.SubItems.Add(searchName.Substring(i, f - i));
+                            item.ImageIndex = 2;
+                            listview.Items.Insert(IsConnected ? 1 : 0, item);
                         }
                     }
                 }
@@ -643,7 +643,7 @@ namespace telvaNex
         //Device Connect -> Successful Return True
         private bool Device_Connect()
         {
-            bool boolean_temp = true;
+            bool connected = true;
             // SubItems[1] is the link type ("USB", "Ethernet" or "Wifi") and decides how to
             // connect; any other type counts as success without opening a link.
             string list_type = listview.SelectedItems[0].SubItems[1].Text;
@@ -660,25 +660,25 @@ namespace telvaNex
                     }
                     catch
                     {
-                        boolean_temp = false;
+                        connected = false;
                     }
                     break;
                 case "Ethernet":
-                    boolean_temp = TCP_Connect(list_addr);
+                    connected = TCP_Connect(list_addr);
                     break;
                 case "Wifi":
-                    boolean_temp = TCP_Connect(list_addr);
+                    connected = TCP_Connect(list_addr);
                     break;
                 default:
                     break;
             }
-            if (!boolean_temp) MessageBox.Show("Fail to Connect");
+            if (!connected) MessageBox.Show("Fail to Connect");
 
-            return boolean_temp;
+            return connected;
         }
-        private void Device_DisConnect(ListViewItem temp)
+        private void Device_DisConnect(ListViewItem item)
         {
-            string item_type = temp.SubItems[1].Text;
+            string item_type = item.SubItems[1].Text;
 
             switch (item_type)
             {
@@ -760,7 +760,7 @@ namespace telvaNex
         -----------------------------------*/
         private bool TCP_Connect(string ip)
         {
-            bool boolean_temp = false;
+            bool connected = false;
             Server_IP = ip;
 
             TCP_Client = new TcpClient();
@@ -771,7 +771,7 @@ namespace telvaNex
             {
                 if (TCP_Client.ConnectAsync(Server_IP, Server_Port).Wait(1000))
                 {
-                    boolean_temp = true;
+                    connected = true;
                     TCP_Stream = TCP_Client.GetStream();
                     start_timer();
                 }
@@ -779,8 +779,8 @@ namespace telvaNex
             catch (AggregateException)
             {
             }
-            if (!boolean_temp) TCP_Client.Close();
-            return boolean_temp;
+            if (!connected) TCP_Client.Close();
+            return connected;
         }
         /*-----------------------------------
          TCP - DISCONNECT
@@ -796,7 +796,7 @@ namespace telvaNex
         -----------------------------------*/
         public bool TCP_IsConnected()
         {
-            bool boolean_result = false;
+            bool established = false;
             IPGlobalProperties ipProp = IPGlobalProperties.GetIPGlobalProperties();
             TcpConnectionInformation[] tcpConn;
             try
@@ -816,10 +816,10 @@ namespace telvaNex
             {
                 TcpState stateOFConnection = tcpConn.First().State;
                 // Any state other than Established, or no matching entry, counts as disconnected.
-                if (stateOFConnection == TcpState.Established) boolean_result = true;
-                else boolean_result = false;
+                if (stateOFConnection == TcpState.Established) established = true;
+                else established = false;
             }
-            return boolean_result;
+            return established;
         }
         /*-----------------------------------
          TCP - TRANSMIT
@@ -899,19 +899,19 @@ namespace telvaNex
                     {
                         listview_ip.Add(device_ip);
 
-                        ListViewItem temp = new ListViewItem(device_model);
-                        if (device_type == "WLAN") temp.SubItems.Add("Wifi");
-                        else if (device_type == "LAN") temp.SubItems.Add("Ethernet");
+                        ListViewItem item = new ListViewItem(device_model);
+                        if (device_type == "WLAN") item.SubItems.Add("Wifi");
+                        else if (device_type == "LAN") item.SubItems.Add("Ethernet");
 
-                        temp.SubItems.Add(device_ip);
+                        item.SubItems.Add(device_ip);
                         // Wifi takes the Wifi icon, Ethernet icon 0.
-                        temp.ImageIndex = device_type == "WLAN" ? 4 : 0;
+                        item.ImageIndex = device_type == "WLAN" ? 4 : 0;
 
                         // This callback runs on a thread-pool thread, so the list is changed
                         // through Invoke.
                         this.Invoke(new MethodInvoker(() =>
                         {
-                            listview.Items.Insert(IsConnected ? 1 : 0, temp);
+                            listview.Items.Insert(IsConnected ? 1 : 0, item);
                         }));
                     }
 
@@ -975,7 +975,7 @@ namespace telvaNex
             this.lb_search = new System.Windows.Forms.Label();
             this.mt_btn2_con = new mt_btn2();
             this.mt_btn2_search = new mt_btn2();
-            this.timer1 = new System.Windows.Forms.Timer(this.components);
+            this.udp_timer = new System.Windows.Forms.Timer(this.components);
             this.SuspendLayout();
             // 
             // lb_device
@@ -1038,10 +1038,10 @@ namespace telvaNex
             this.mt_btn2_search.Load += new System.EventHandler(this.mt_btn2_search_Load);
             this.mt_btn2_search.Click += new System.EventHandler(this.mt_btn2_search_Click);
             // 
-            // timer1
+            // udp_timer
             // 
-            this.timer1.Interval = 1000;
-            this.timer1.Tick += new System.EventHandler(this.timer1_Tick);
+            this.udp_timer.Interval = 1000;
+            this.udp_timer.Tick += new System.EventHandler(this.udp_timer_Tick);
             // 
             // mt_devicelist
             // 

@@ -79,10 +79,10 @@ namespace telvaNex
             int buffer_row = INTERPSCALE_ROW - (INTERPSCALE - 1);
             int buffer_col = INTERPSCALE_COL - (INTERPSCALE - 1);
             Bitmap bitmap = new Bitmap(buffer_col, buffer_row);
-            Rectangle ret = new Rectangle(0, 0, buffer_col, buffer_row);
+            Rectangle rect = new Rectangle(0, 0, buffer_col, buffer_row);
             // A new Bitmap defaults to 32bpp ARGB, so each pixel is 4 bytes and the stride is
             // width*4. The index arithmetic below relies on that.
-            System.Drawing.Imaging.BitmapData data_bitmap = bitmap.LockBits(ret, System.Drawing.Imaging.ImageLockMode.ReadWrite, bitmap.PixelFormat);
+            System.Drawing.Imaging.BitmapData data_bitmap = bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadWrite, bitmap.PixelFormat);
             IntPtr ptr_bitmap = data_bitmap.Scan0;
             int bitmap_size = buffer_row * buffer_col * 4;
             byte[] data_image = new byte[bitmap_size];
@@ -93,12 +93,12 @@ namespace telvaNex
                 for (int i = 0; i < buffer_col; i++)
                 {
                     index = j * (buffer_col * 4) + i * 4;
-                    int[] temp = jet(0, 255, data[j, i]);
+                    int[] color = jet(0, 255, data[j, i]);
                     // GDI+ stores 32bpp pixels as B,G,R,A in memory, while jet returns R,G,B, so
                     // the order is reversed here.
-                    data_image[index] = (byte)temp[2];
-                    data_image[index + 1] = (byte)temp[1];
-                    data_image[index + 2] = (byte)temp[0];
+                    data_image[index] = (byte)color[2];
+                    data_image[index + 1] = (byte)color[1];
+                    data_image[index + 2] = (byte)color[0];
                     // Full alpha, so no pixel lets the control behind it show through.
                     data_image[index + 3] = 255;
                 }

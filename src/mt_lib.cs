@@ -197,7 +197,7 @@ namespace telvaNex
             csv_framenum = (ulong)total_row;
             csv_frame = new byte[csv_framenum, length];
 
-            ulong pos1 = 0;
+            ulong frame_index = 0;
             //read from file, copy to array
             while (!reader.EndOfStream)
             {
@@ -208,10 +208,10 @@ namespace telvaNex
                 for (int j = 0; j < (split_string.Length - 1); j++)
                 {
                     if (j == 0) csv_frametime = Convert.ToUInt64(split_string[j]);
-                    else csv_frame[pos1, j - 1] = Convert.ToByte(split_string[j]);
+                    else csv_frame[frame_index, j - 1] = Convert.ToByte(split_string[j]);
                 }
-                pos1++;
-                if (pos1 == csv_framenum)
+                frame_index++;
+                if (frame_index == csv_framenum)
                 {
                     break;
                 }
@@ -244,7 +244,7 @@ namespace telvaNex
             csv_framenum = (ulong)total_row;
             csv_frame = new byte[csv_framenum, length];
 
-            ulong pos1 = 0, pos2 = 0, pos3 = 0;
+            ulong frame_index = 0, line_index = 0, value_index = 0;
             //total frame num
             ulong move_num = (uint)(row + 1);
             csv_framenum = (uint)total_row / move_num;
@@ -254,7 +254,7 @@ namespace telvaNex
             {
                 string Line = reader.ReadLine();
 
-                if (pos2 == 0)//if time line
+                if (line_index == 0)//if time line
                 {
                     csv_frametime = Convert.ToUInt64(Line);
                 }
@@ -263,19 +263,19 @@ namespace telvaNex
                     string[] split_string = Line.Split(',');
                     for (int j = 0; j < (split_string.Length - 1); j++)
                     {
-                        // pos3 runs on across the row lines, so the rows of one frame are
+                        // value_index runs on across the row lines, so the rows of one frame are
                         // concatenated into a single flat frame.
-                        csv_frame[pos1, pos3] = Convert.ToByte(split_string[j]);
-                        pos3 = pos3 + 1;
+                        csv_frame[frame_index, value_index] = Convert.ToByte(split_string[j]);
+                        value_index = value_index + 1;
                     }
                 }
-                pos2 = pos2 + 1;
-                if (pos2 == move_num)
+                line_index = line_index + 1;
+                if (line_index == move_num)
                 {
-                    pos2 = 0;
-                    pos3 = 0;
-                    pos1 = pos1 + 1;
-                    if (pos1 == csv_framenum)
+                    line_index = 0;
+                    value_index = 0;
+                    frame_index = frame_index + 1;
+                    if (frame_index == csv_framenum)
                     {
                         break;
                     }
@@ -447,7 +447,7 @@ namespace telvaNex
         /// </summary>
         public byte parsing_debug(byte[] buffer, int size)// received
         {
-            byte save_error = 0xff;
+            byte result = 0xff;
             for (int i = 0; i < size; i++)
             {
                 if (packet_index == STX1_POS && buffer[i] == STX1)
@@ -472,7 +472,7 @@ namespace telvaNex
                     // data_buffer.
                     if (packet_length > data_buffer.Length + 3)// length ~ ecd, data part must fit data_buffer
                     {
-                        save_error = 0;//error code
+                        result = 0;//error code
                         error_code = 1;
                         packet_index = 0;
                         packet_length = 0;
@@ -513,11 +513,11 @@ namespace telvaNex
                     packet_length = 0;
                     CSUMH_POS = 0x02;
                     CSUML_POS = 0x03;
-                    save_error = save_cmd;//save_cmd move
+                    result = save_cmd;//save_cmd move
                     if ((checksum & 0xFFFF) != 0xFFFF)
                     {
                         checksum = 0;//reset
-                        save_error = 0;//error code
+                        result = 0;//error code
                         error_code = 2;
                     }
                     // Every branch leaves the state reset to its start values, so the next byte is
@@ -526,7 +526,7 @@ namespace telvaNex
                 }
                 else
                 {
-                    save_error = 0;//error code
+                    result = 0;//error code
                     error_code = 1;
                     packet_index = 0;
                     packet_length = 0;
@@ -536,7 +536,7 @@ namespace telvaNex
                     break;
                 }
             }
-            return save_error;
+            return result;
         }
 
         public byte[] get_data()

@@ -11,7 +11,7 @@ namespace telvaNex
     /// </summary>
     public class mt_valuemap : Label
     {
-        private Size temp_size;
+        private Size grid_size;
         private Color main_color = Color.FromArgb(44, 43, 44);
 
         private int DATA_ROW = 24;
@@ -74,17 +74,17 @@ namespace telvaNex
             DATA_COL = col;
 
             Size textsize = TextRenderer.MeasureText(" ", Font);
-            Point temp = new Point(0, textsize.Height * 2);
-            Point temp2 = new Point(textsize.Width * 3, 0);
+            Point point_down = new Point(0, textsize.Height * 2);
+            Point point_right = new Point(textsize.Width * 3, 0);
 
             for (int y = 0; y < DATA_ROW; y++)
             {
-                temp.Y += textsize.Height * 2;
+                point_down.Y += textsize.Height * 2;
             }
 
             for (int x = 0; x < DATA_COL; x++)
             {
-                temp2.X += textsize.Width * 2;
+                point_right.X += textsize.Width * 2;
             }
 
             // Readings are stored row by row, at index row*DATA_COL + col, which is the order
@@ -92,8 +92,8 @@ namespace telvaNex
             DATA = new byte[DATA_ROW * DATA_COL];
             for (int i = 0; i < DATA_ROW * DATA_COL; i++)
                 DATA[i] = 0;
-            temp_size = new Size(temp2.X, temp.Y);
-            Size = temp_size;
+            grid_size = new Size(point_right.X, point_down.Y);
+            Size = grid_size;
             check_init = true;
         }
 
@@ -123,29 +123,29 @@ namespace telvaNex
         /// </summary>
         private Size Get_size(Font font) {
             Size textsize = TextRenderer.MeasureText(" ", font);
-            Point temp = new Point(0, textsize.Height * 2);
-            Point temp2 = new Point(textsize.Width * 3, 0);
+            Point point_down = new Point(0, textsize.Height * 2);
+            Point point_right = new Point(textsize.Width * 3, 0);
 
             for (int y = 0; y < DATA_ROW; y++)
             {
-                temp.Y += textsize.Height * 2;
+                point_down.Y += textsize.Height * 2;
             }
 
             for (int x = 0; x < DATA_COL; x++)
             {
-                temp2.X += textsize.Width * 2;
+                point_right.X += textsize.Width * 2;
             }
 
-            return new Size(temp2.X, temp.Y);
+            return new Size(point_right.X, point_down.Y);
         }
 
         protected override void OnPaint(PaintEventArgs e) {
             if (check_init) {
-                // temp_size holds the extent the grid last occupied, so the font is recalculated
+                // grid_size holds the extent the grid last occupied, so the font is recalculated
                 // only after the control has been resized.
-                if (Size.Width != temp_size.Width || Size.Height != temp_size.Height) {
-                    float ratio_width = (float)Size.Width / temp_size.Width;
-                    float ratio_height = (float)Size.Height / temp_size.Height;
+                if (Size.Width != grid_size.Width || Size.Height != grid_size.Height) {
+                    float ratio_width = (float)Size.Width / grid_size.Width;
+                    float ratio_height = (float)Size.Height / grid_size.Height;
                     Font temp_font;
                     // The larger ratio can overshoot the other dimension; the loop below shrinks
                     // the font back until the grid fits.
@@ -230,12 +230,12 @@ namespace telvaNex
                     }
                 }
 
-                // The control snaps to the extent actually drawn. temp_size then equals Size, so
+                // The control snaps to the extent actually drawn. grid_size then equals Size, so
                 // the next paint skips the font search unless the control is resized again.
-                temp_size = new Size(point_right.X, point_down.Y);
-                if (temp_size != Size)
+                grid_size = new Size(point_right.X, point_down.Y);
+                if (grid_size != Size)
                 {
-                    Size = temp_size;
+                    Size = grid_size;
                 }
             }
             else
