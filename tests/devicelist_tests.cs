@@ -182,7 +182,7 @@ namespace telvaNex.Tests
                     Assert.True(list.DeviceIsConnected());
                     Assert.True(list.serialPort.IsOpen);
 
-                    // The host's side of job 3: a frame request goes out, the frame comes back.
+                    // The host streams frames: a frame request goes out, the frame comes back.
                     mt_lib lib = new mt_lib();
                     bool got_frame = false;
                     list.serialPort.DataReceived += (s, e) =>
