@@ -53,7 +53,6 @@ namespace telvaNex
         private int product_row = 24;
         private int product_col = 46;
         //file
-        private bool csv_status = false;
         public ulong csv_framenum = 0;
         public ulong csv_frametime = 0;
         public ulong csv_framerate = 0;
@@ -90,7 +89,6 @@ namespace telvaNex
 
             // Any file with the same name is overwritten.
             csv = new StreamWriter(path + "\\" + filename + ".csv");
-            csv_status = false;
         }
 
         public void csv_save_matrix(byte[] data, int row, int col, uint time)
@@ -100,7 +98,6 @@ namespace telvaNex
             {
                 if (csv != null)
                 {
-                    csv_status = true;
                     csv.WriteLine(time.ToString());
                     int k = 0;
                     for (int i = 0; i < row; i++)
@@ -113,7 +110,6 @@ namespace telvaNex
                             k++;
                         }
                     }
-                    csv_status = false;
                 }
             }
         }
@@ -124,7 +120,6 @@ namespace telvaNex
             {
                 if (csv != null)
                 {
-                    csv_status = true;
                     // Array format: the time and all values on a single line, each followed by a
                     // comma.
                     csv.Write(time.ToString() + ',');
@@ -133,7 +128,6 @@ namespace telvaNex
                     {
                         if (i == (num - 1)) csv.WriteLine(data[i].ToString() + ','); else csv.Write(data[i].ToString() + ',');
                     }
-                    csv_status = false;
                 }
             }
         }
@@ -149,7 +143,6 @@ namespace telvaNex
                     csv.Close();
                     csv.Dispose();
                     csv = null;
-                    csv_status = false;
                 }
             }
         }
@@ -162,7 +155,6 @@ namespace telvaNex
                 {
                     csv.Close();
                     csv = null;
-                    csv_status = false;
                 }
             }
             if (Directory.Exists(path))
